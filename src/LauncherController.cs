@@ -614,9 +614,10 @@ namespace MclaBrFsrSetup
 
         /// <summary>
         /// Embedded double quotes are removed rather than escaped, so the value cannot end the
-        /// quoted argument early.
+        /// quoted argument early. Trailing backslashes are doubled, because a backslash right
+        /// before the closing quote would escape it, as in a drive root such as "D:\".
         /// </summary>
-        private static string Quote(string value) { return "\"" + value.Replace("\"", "") + "\""; }
+        private static string Quote(string value) { return "\"" + Regex.Replace(value.Replace("\"", ""), "(\\\\+)$", "$1$1") + "\""; }
 
         private string InstalledRelease()
         {
