@@ -608,6 +608,8 @@ namespace MclaBrFsrSetup
             // "userdata2" does not match. A target inside the data folder is refused because the
             // archive would be created inside the folder being zipped.
             if (target.StartsWith(source, StringComparison.OrdinalIgnoreCase)) throw new IOException("Salve o backup fora da pasta dos dados.");
+            // The save dialog has already asked before an existing file is replaced.
+            if (File.Exists(target)) File.Delete(target);
             ZipFile.CreateFromDirectory(folder, target, CompressionLevel.Optimal, false);
             Status("Backup exportado: " + target);
         }
