@@ -726,7 +726,9 @@ namespace MclaBrFsrSetup
                 // Refresh reloads the form from the new installation's mcla.toml.
                 Refresh(true);
                 Status(update ? "Atualizado. Seus saves e configurações foram mantidos." : "Tudo pronto. Seu jogo já pode ser iniciado.");
-            } catch (Exception error) { Error(error); Go("Logs"); }
+            // A check that fails before the run leaves the tab that holds the field to correct,
+            // such as Profile for the player name; a failed run shows its log.
+            } catch (Exception error) { Error(error); if (working) Go("Logs"); }
             finally {
                 working = false;
                 Find<Button>("PrepareButton").IsEnabled = true;
