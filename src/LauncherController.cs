@@ -48,9 +48,9 @@ namespace MclaBrFsrSetup
         public LauncherController(Window window)
         {
             ui = window;
-            ui.Icon = (ImageSource)ImageResource("setup.ico");
-            Find<Image>("SideLogo").Source = (ImageSource)ImageResource("logo.png");
-            Find<Image>("HeroArt").Source = (ImageSource)ImageResource("banner.png");
+            ui.Icon = ImageResource("setup.ico");
+            Find<Image>("SideLogo").Source = ImageResource("logo.png");
+            Find<Image>("HeroArt").Source = ImageResource("banner.png");
 
             foreach (string id in new[] {
                 "Home", "Graphics", "Profile", "Saves", "Logs", "Credits"
