@@ -55,10 +55,7 @@ namespace MclaBrFsrSetup
             foreach (string id in new[] {
                 "Home", "Graphics", "Profile", "Saves", "Logs", "Credits"
             })
-            {
-                string navigationId = id;
-                Find<RadioButton>("Nav" + id).Checked += (sender, e) => Navigate(navigationId);
-            }
+                Find<RadioButton>("Nav" + id).Checked += (sender, e) => Navigate(id);
             BuildGraphics();
             Find<ComboBox>("ButtonPrompts").SelectedIndex = 0;
             // This is the snapshot used to reset the form when an installation is lost. It is
