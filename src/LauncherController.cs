@@ -635,7 +635,7 @@ namespace MclaBrFsrSetup
             try { return new Version(a).CompareTo(new Version(b)) > 0; } catch { return false; }
         }
 
-        private bool UpdateAvailable => HasBundle && installed != null && Newer("1.0.2", InstalledRelease());
+        private bool UpdateAvailable => HasBundle && installed != null && Newer(EmbeddedPayload.Version, InstalledRelease());
 
         private async Task Prepare()
         {
